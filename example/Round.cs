@@ -22,7 +22,7 @@ public class Round
     public readonly ShipTeleporter Teleporter;
     public readonly Terminal Terminal;
 
-    /// <summary>As BepInEx does: the plug-in on its own object, its config file under the current folder.</summary>
+    /// <summary>As BepInEx does; the config file is under the current folder.</summary>
     public static void LoadPlugin() => new GameObject("BepInEx_Manager").AddComponent<EmergencyPhonePlugin>();
 
     public Round()
@@ -51,7 +51,7 @@ public class Round
         Teammate.playerClientId = 1;
 
         Phone = new Item { itemName = "Old phone", isScrap = true };
-        Flashlight = new Item { itemName = "Flashlight", creditsWorth = 15 };
+        Flashlight = new Item { itemName = "Flashlight" };
         Phone.spawnPrefab = Prop(Phone, Vector3.zero, 0).gameObject;
         Phone.spawnPrefab.SetActive(false);
         Found = Prop(Phone, new Vector3(30, -100, 0), 24);

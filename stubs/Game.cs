@@ -35,7 +35,7 @@ public class StartOfRound : MonoBehaviour
 public class RoundManager : MonoBehaviour
 {
     public static RoundManager Instance;
-    public GameObject[] insideAINodes = new GameObject[0];
+    public GameObject[] insideAINodes;
 
     private void Awake() => Instance = this;
 

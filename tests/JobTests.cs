@@ -39,11 +39,9 @@ public class JobTests
 
     private static string Logged(Action action)
     {
-        var console = Console.Out;
         var log = new StringWriter();
         Console.SetOut(log);
         action();
-        Console.SetOut(console);
         return log.ToString();
     }
 
@@ -104,7 +102,8 @@ public class JobTests
         Price.Value = 120;
         round.Terminal.Start();
         Price.Value = 300;
-        Play("buy emergency-phone", "confirm");
+        Assert.Contains("$120", round.Play("buy emergency-phone"));
+        Play("confirm");
         Assert.Equal(keywords, round.Terminal.terminalNodes.allKeywords.Length);
         Assert.Equal(880, round.Terminal.groupCredits);
         Assert.NotNull(round.Bought);
