@@ -75,6 +75,7 @@ public class Round
         Terminal = Spawn<Terminal>("Terminal", Vector3.zero);
         Terminal.terminalNodes = new TerminalNodesList { allKeywords = new[] { buy, info, confirm, deny, flashlight } };
         Terminal.buyableItemsList = new[] { Flashlight };
+        Terminal.itemSalesPercentages = new[] { 100 };
         Terminal.groupCredits = 1000;
         MonoBehaviour.RunFrame(0f);
     }

@@ -227,6 +227,7 @@ namespace EmergencyPhone
                 if (!anything)
                 {
                     Log.LogWarning("Rendered phone icon came out empty; using the logo instead.");
+                    Destroy(icon);
                     return null;
                 }
                 return Sprite.Create(icon, new Rect(0, 0, 128, 128), new Vector2(0.5f, 0.5f));
@@ -286,13 +287,15 @@ namespace EmergencyPhone
         private static void AddToStore(Terminal terminal)
         {
             var buyables = terminal.buyableItemsList.ToList();
+            var sales = terminal.itemSalesPercentages.ToList();
             if (!buyables.Contains(phone))
             {
+                sales.Insert(buyables.Count, 100);
                 buyables.Add(phone);
             }
             int index = buyables.IndexOf(phone);
             terminal.buyableItemsList = buyables.ToArray();
-            terminal.itemSalesPercentages = Enumerable.Repeat(100, terminal.buyableItemsList.Length + terminal.buyableVehicles.Length).ToArray();
+            terminal.itemSalesPercentages = sales.ToArray();
 
             var keywords = terminal.terminalNodes.allKeywords.ToList();
             TerminalKeyword buy = keywords.First(k => k.word == "buy");
