@@ -89,12 +89,9 @@ public class Landmine : MonoBehaviour
     }
 }
 
-public class BuyableVehicle { }
-
 public class Terminal : MonoBehaviour
 {
     public Item[] buyableItemsList;
-    public BuyableVehicle[] buyableVehicles = new BuyableVehicle[0];
     public int[] itemSalesPercentages;
     public TerminalNodesList terminalNodes;
     public int groupCredits;
