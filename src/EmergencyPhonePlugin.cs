@@ -214,23 +214,23 @@ namespace EmergencyPhone
                 cam.Render();
 
                 RenderTexture.active = rt;
-                var icon = new Texture2D(128, 128, TextureFormat.RGBA32, false);
-                icon.ReadPixels(new Rect(0, 0, 128, 128), 0, 0);
-                icon.Apply();
+                var texture = new Texture2D(128, 128, TextureFormat.RGBA32, false);
+                texture.ReadPixels(new Rect(0, 0, 128, 128), 0, 0);
+                texture.Apply();
 
                 // Nothing but background means the camera looked past the phone.
                 bool anything = false;
-                foreach (var px in icon.GetPixels32())
+                foreach (var px in texture.GetPixels32())
                 {
                     if (px.a > 128 && px.r + px.g + px.b > 60) { anything = true; break; }
                 }
                 if (!anything)
                 {
                     Log.LogWarning("Rendered phone icon came out empty; using the logo instead.");
-                    Destroy(icon);
+                    Destroy(texture);
                     return null;
                 }
-                return Sprite.Create(icon, new Rect(0, 0, 128, 128), new Vector2(0.5f, 0.5f));
+                return Sprite.Create(texture, new Rect(0, 0, 128, 128), new Vector2(0.5f, 0.5f));
             }
             catch (Exception e)
             {
@@ -302,12 +302,12 @@ namespace EmergencyPhone
             TerminalKeyword info = keywords.First(k => k.word == "info");
 
             // Reuse our own keyword if it's already in the list; just update index and price.
-            var exists = buy.compatibleNouns.FirstOrDefault(n => n.noun != null && n.noun.word == StoreWord);
-            if (exists != null)
+            var existing = buy.compatibleNouns.FirstOrDefault(n => n.noun != null && n.noun.word == StoreWord);
+            if (existing != null)
             {
-                exists.result.buyItemIndex = index;
-                exists.result.itemCost = Price.Value;
-                var yes = exists.result.terminalOptions[0].result;
+                existing.result.buyItemIndex = index;
+                existing.result.itemCost = Price.Value;
+                var yes = existing.result.terminalOptions[0].result;
                 yes.buyItemIndex = index;
                 yes.itemCost = Price.Value;
                 return;
