@@ -7,7 +7,7 @@ using UnityEngine;
 using Xunit;
 using static EmergencyPhone.EmergencyPhonePlugin;
 
-/// <summary>One test a job of JOBS.md on the example's round, then the rules the jobs rest on.</summary>
+/// <summary>One test a job on the example's round, then the rules the jobs rest on.</summary>
 public class JobTests
 {
     private const string ConfigPath = "BepInEx/config/com.lanrevio.emergencyphone.cfg";
